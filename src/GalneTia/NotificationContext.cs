@@ -285,6 +285,7 @@ namespace GalneTia
             _notificationRegistry.OnIsShowTrayIconChanged += NotificationRegistry_OnIsShowTrayIconChanged;
             _notificationRegistry.OnPathScanStatusChanged += NotificationRegistry_OnPathScanStatusChanged;
             _notificationRegistry.OnIsShowNotificationsChanged += NotificationRegistry_OnIsShowNotificationsChanged;
+            _notificationRegistry.OnConnectionStatusChanged += NotificationRegistry_OnIsConnectionStatusChanged;
             _notificationRegistry.OnDeadIconCleanerThreadTimeoutChanged += NotificationRegistry_OnDeadIconCleanerThreadTimeoutChanged;
 
             _logger.Info("Starting dead tray icon cleaner thread");
@@ -674,9 +675,7 @@ namespace GalneTia
                 tempMessage = message;
             }
             
-            // The message and title are passed in swapped order, so the native text becomes the
-            // notification title.
-            Notify(tempMessage, tempTitle, (NotificationType)notificationType);
+            Notify(tempTitle, tempMessage, (NotificationType)notificationType);
         }
 
         private void OnNotificationConsumerLog(String msg)

@@ -232,9 +232,8 @@ namespace GalneTia
             _showTrayIcon = IsShowTrayIcon();
             _logger.Debug("_showTrayIcon initialized to {0}", _showTrayIcon);
 
-            // When the value is absent or not a number, this replaces the field's initial value
-            // with the fallback 0 passed here.
-            _crTrayDeadIconCleanerTimeout = GetRegKeyAsInt(CRTRAY_DEADICON_CLEANUP_THD_TIMEOUT, 0);
+            // When the value is absent or not a number, the field's default interval stands.
+            _crTrayDeadIconCleanerTimeout = GetRegKeyAsInt(CRTRAY_DEADICON_CLEANUP_THD_TIMEOUT, _crTrayDeadIconCleanerTimeout);
             _logger.Debug("_crTrayDeadIconCleanerTimeout initialized to {0}", _crTrayDeadIconCleanerTimeout);
             
             _showNotifications = IsShowNotificationsSet();

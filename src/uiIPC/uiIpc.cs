@@ -2,7 +2,7 @@ namespace uiIPC
 {
 
 using global::System;
-using global::FlatBuffers;
+using global::Google.FlatBuffers;
 
 /// <summary>
 /// Read-only view over an exploit-detection table inside a FlatBuffers buffer; fields are slots 0
@@ -18,7 +18,7 @@ public struct AEmessage : IFlatbufferObject
   /// back to get the table's absolute start.
   /// </summary>
   public static AEmessage GetRootAsAEmessage(ByteBuffer _bb, AEmessage obj) { return (obj.__assign(_bb.GetInt(_bb.Position) + _bb.Position, _bb)); }
-  public void __init(int _i, ByteBuffer _bb) { __p.bb_pos = _i; __p.bb = _bb; }
+  public void __init(int _i, ByteBuffer _bb) { __p = new Table(_i, _bb); }
   public AEmessage __assign(int _i, ByteBuffer _bb) { __init(_i, _bb); return this; }
 
   /// <summary>
@@ -39,14 +39,14 @@ public struct AEmessage : IFlatbufferObject
       AERemediationStatus remediationStatus = AERemediationStatus.AER_UNKNOWN) {
     // The fields are added offset first, then the byte fields, so the 4-byte offset is laid out
     // before the 1-byte values.
-    builder.StartObject(3);
+    builder.StartTable(3);
     AEmessage.AddProcessName(builder, processNameOffset);
     AEmessage.AddRemediationStatus(builder, remediationStatus);
     AEmessage.AddExploitType(builder, exploitType);
     return AEmessage.EndAEmessage(builder);
   }
 
-  public static void StartAEmessage(FlatBufferBuilder builder) { builder.StartObject(3); }
+  public static void StartAEmessage(FlatBufferBuilder builder) { builder.StartTable(3); }
   /// <summary>
   /// The default is 0, so a value of 0 is not stored and reads back as the getter's default.
   /// </summary>
@@ -54,7 +54,7 @@ public struct AEmessage : IFlatbufferObject
   public static void AddProcessName(FlatBufferBuilder builder, StringOffset processNameOffset) { builder.AddOffset(1, processNameOffset.Value, 0); }
   public static void AddRemediationStatus(FlatBufferBuilder builder, AERemediationStatus remediationStatus) { builder.AddSbyte(2, (sbyte)remediationStatus, 0); }
   public static Offset<AEmessage> EndAEmessage(FlatBufferBuilder builder) {
-    int o = builder.EndObject();
+    int o = builder.EndTable();
     return new Offset<AEmessage>(o);
   }
 }
@@ -69,7 +69,7 @@ public struct RAmessage : IFlatbufferObject
   public ByteBuffer ByteBuffer { get { return __p.bb; } }
   public static RAmessage GetRootAsRAmessage(ByteBuffer _bb) { return GetRootAsRAmessage(_bb, new RAmessage()); }
   public static RAmessage GetRootAsRAmessage(ByteBuffer _bb, RAmessage obj) { return (obj.__assign(_bb.GetInt(_bb.Position) + _bb.Position, _bb)); }
-  public void __init(int _i, ByteBuffer _bb) { __p.bb_pos = _i; __p.bb = _bb; }
+  public void __init(int _i, ByteBuffer _bb) { __p = new Table(_i, _bb); }
   public RAmessage __assign(int _i, ByteBuffer _bb) { __init(_i, _bb); return this; }
 
   public string MaliciousObject { get { int o = __p.__offset(4); return o != 0 ? __p.__string(o + __p.bb_pos) : null; } }
@@ -83,17 +83,17 @@ public struct RAmessage : IFlatbufferObject
   public static Offset<RAmessage> CreateRAmessage(FlatBufferBuilder builder,
       StringOffset maliciousObjectOffset = default(StringOffset),
       RARemediationStatus remediationStatus = RARemediationStatus.RA_KILLED) {
-    builder.StartObject(2);
+    builder.StartTable(2);
     RAmessage.AddMaliciousObject(builder, maliciousObjectOffset);
     RAmessage.AddRemediationStatus(builder, remediationStatus);
     return RAmessage.EndRAmessage(builder);
   }
 
-  public static void StartRAmessage(FlatBufferBuilder builder) { builder.StartObject(2); }
+  public static void StartRAmessage(FlatBufferBuilder builder) { builder.StartTable(2); }
   public static void AddMaliciousObject(FlatBufferBuilder builder, StringOffset maliciousObjectOffset) { builder.AddOffset(0, maliciousObjectOffset.Value, 0); }
   public static void AddRemediationStatus(FlatBufferBuilder builder, RARemediationStatus remediationStatus) { builder.AddSbyte(1, (sbyte)remediationStatus, 0); }
   public static Offset<RAmessage> EndRAmessage(FlatBufferBuilder builder) {
-    int o = builder.EndObject();
+    int o = builder.EndTable();
     return new Offset<RAmessage>(o);
   }
 }
@@ -108,7 +108,7 @@ public struct AVmessage : IFlatbufferObject
   public ByteBuffer ByteBuffer { get { return __p.bb; } }
   public static AVmessage GetRootAsAVmessage(ByteBuffer _bb) { return GetRootAsAVmessage(_bb, new AVmessage()); }
   public static AVmessage GetRootAsAVmessage(ByteBuffer _bb, AVmessage obj) { return (obj.__assign(_bb.GetInt(_bb.Position) + _bb.Position, _bb)); }
-  public void __init(int _i, ByteBuffer _bb) { __p.bb_pos = _i; __p.bb = _bb; }
+  public void __init(int _i, ByteBuffer _bb) { __p = new Table(_i, _bb); }
   public AVmessage __assign(int _i, ByteBuffer _bb) { __init(_i, _bb); return this; }
 
   public string FilePath { get { int o = __p.__offset(4); return o != 0 ? __p.__string(o + __p.bb_pos) : null; } }
@@ -125,7 +125,7 @@ public struct AVmessage : IFlatbufferObject
       AVRemediationStatus aVRemediationSt = AVRemediationStatus.DDS_UNKNOWN) {
     // The two string offsets are added before the two byte fields, and each pair is added in
     // reverse slot order, which only affects layout and not field numbering.
-    builder.StartObject(4);
+    builder.StartTable(4);
     AVmessage.AddInfectionString(builder, infectionStringOffset);
     AVmessage.AddFilePath(builder, filePathOffset);
     AVmessage.AddAVRemediationSt(builder, aVRemediationSt);
@@ -133,13 +133,13 @@ public struct AVmessage : IFlatbufferObject
     return AVmessage.EndAVmessage(builder);
   }
 
-  public static void StartAVmessage(FlatBufferBuilder builder) { builder.StartObject(4); }
+  public static void StartAVmessage(FlatBufferBuilder builder) { builder.StartTable(4); }
   public static void AddFilePath(FlatBufferBuilder builder, StringOffset filePathOffset) { builder.AddOffset(0, filePathOffset.Value, 0); }
   public static void AddInfectionString(FlatBufferBuilder builder, StringOffset infectionStringOffset) { builder.AddOffset(1, infectionStringOffset.Value, 0); }
   public static void AddScanResultTP(FlatBufferBuilder builder, ScanResultType scanResultTP) { builder.AddSbyte(2, (sbyte)scanResultTP, 0); }
   public static void AddAVRemediationSt(FlatBufferBuilder builder, AVRemediationStatus aVRemediationSt) { builder.AddSbyte(3, (sbyte)aVRemediationSt, 0); }
   public static Offset<AVmessage> EndAVmessage(FlatBufferBuilder builder) {
-    int o = builder.EndObject();
+    int o = builder.EndTable();
     return new Offset<AVmessage>(o);
   }
 }
@@ -154,7 +154,7 @@ public struct MessageTable : IFlatbufferObject
   public ByteBuffer ByteBuffer { get { return __p.bb; } }
   public static MessageTable GetRootAsMessageTable(ByteBuffer _bb) { return GetRootAsMessageTable(_bb, new MessageTable()); }
   public static MessageTable GetRootAsMessageTable(ByteBuffer _bb, MessageTable obj) { return (obj.__assign(_bb.GetInt(_bb.Position) + _bb.Position, _bb)); }
-  public void __init(int _i, ByteBuffer _bb) { __p.bb_pos = _i; __p.bb = _bb; }
+  public void __init(int _i, ByteBuffer _bb) { __p = new Table(_i, _bb); }
   public MessageTable __assign(int _i, ByteBuffer _bb) { __init(_i, _bb); return this; }
 
   /// <summary>
@@ -166,23 +166,23 @@ public struct MessageTable : IFlatbufferObject
   /// The caller has to choose TTable to match MmessageType, because nothing here checks it and a
   /// mismatch reads the wrong layout.
   /// </summary>
-  public TTable? Mmessage<TTable>() where TTable : struct, IFlatbufferObject { int o = __p.__offset(6); return o != 0 ? (TTable?)__p.__union<TTable>(o) : null; }
+  public TTable? Mmessage<TTable>() where TTable : struct, IFlatbufferObject { int o = __p.__offset(6); return o != 0 ? (TTable?)__p.__union<TTable>(o + __p.bb_pos) : null; }
 
   public static Offset<MessageTable> CreateMessageTable(FlatBufferBuilder builder,
       messageUnion Mmessage_type = messageUnion.NONE,
       int MmessageOffset = 0) {
-    builder.StartObject(2);
+    builder.StartTable(2);
     // The union value is added before its tag; both must be set for readers to find the payload.
     MessageTable.AddMmessage(builder, MmessageOffset);
     MessageTable.AddMmessageType(builder, Mmessage_type);
     return MessageTable.EndMessageTable(builder);
   }
 
-  public static void StartMessageTable(FlatBufferBuilder builder) { builder.StartObject(2); }
+  public static void StartMessageTable(FlatBufferBuilder builder) { builder.StartTable(2); }
   public static void AddMmessageType(FlatBufferBuilder builder, messageUnion MmessageType) { builder.AddByte(0, (byte)MmessageType, 0); }
   public static void AddMmessage(FlatBufferBuilder builder, int MmessageOffset) { builder.AddOffset(1, MmessageOffset, 0); }
   public static Offset<MessageTable> EndMessageTable(FlatBufferBuilder builder) {
-    int o = builder.EndObject();
+    int o = builder.EndTable();
     return new Offset<MessageTable>(o);
   }
   /// <summary>
@@ -203,7 +203,7 @@ public struct PSmessage : IFlatbufferObject
   public ByteBuffer ByteBuffer { get { return __p.bb; } }
   public static PSmessage GetRootAsPSmessage(ByteBuffer _bb) { return GetRootAsPSmessage(_bb, new PSmessage()); }
   public static PSmessage GetRootAsPSmessage(ByteBuffer _bb, PSmessage obj) { return (obj.__assign(_bb.GetInt(_bb.Position) + _bb.Position, _bb)); }
-  public void __init(int _i, ByteBuffer _bb) { __p.bb_pos = _i; __p.bb = _bb; }
+  public void __init(int _i, ByteBuffer _bb) { __p = new Table(_i, _bb); }
   public PSmessage __assign(int _i, ByteBuffer _bb) { __init(_i, _bb); return this; }
 
   public PSNotificationType NotificationType { get { int o = __p.__offset(4); return o != 0 ? (PSNotificationType)__p.bb.GetSbyte(o + __p.bb_pos) : PSNotificationType.PSN_UNKNOWN; } }
@@ -215,19 +215,19 @@ public struct PSmessage : IFlatbufferObject
       PSNotificationType notificationType = PSNotificationType.PSN_UNKNOWN,
       PSRemediationStatus remediationStatus = PSRemediationStatus.PSR_UNKNOWN,
       StringOffset ruleNameOffset = default(StringOffset)) {
-    builder.StartObject(3);
+    builder.StartTable(3);
     PSmessage.AddRuleName(builder, ruleNameOffset);
     PSmessage.AddRemediationStatus(builder, remediationStatus);
     PSmessage.AddNotificationType(builder, notificationType);
     return PSmessage.EndPSmessage(builder);
   }
 
-  public static void StartPSmessage(FlatBufferBuilder builder) { builder.StartObject(3); }
+  public static void StartPSmessage(FlatBufferBuilder builder) { builder.StartTable(3); }
   public static void AddNotificationType(FlatBufferBuilder builder, PSNotificationType notificationType) { builder.AddSbyte(0, (sbyte)notificationType, 0); }
   public static void AddRemediationStatus(FlatBufferBuilder builder, PSRemediationStatus remediationStatus) { builder.AddSbyte(1, (sbyte)remediationStatus, 0); }
   public static void AddRuleName(FlatBufferBuilder builder, StringOffset ruleNameOffset) { builder.AddOffset(2, ruleNameOffset.Value, 0); }
   public static Offset<PSmessage> EndPSmessage(FlatBufferBuilder builder) {
-    int o = builder.EndObject();
+    int o = builder.EndTable();
     return new Offset<PSmessage>(o);
   }
 }
@@ -241,7 +241,7 @@ public struct RWmessage : IFlatbufferObject
   public ByteBuffer ByteBuffer { get { return __p.bb; } }
   public static RWmessage GetRootAsRWmessage(ByteBuffer _bb) { return GetRootAsRWmessage(_bb, new RWmessage()); }
   public static RWmessage GetRootAsRWmessage(ByteBuffer _bb, RWmessage obj) { return (obj.__assign(_bb.GetInt(_bb.Position) + _bb.Position, _bb)); }
-  public void __init(int _i, ByteBuffer _bb) { __p.bb_pos = _i; __p.bb = _bb; }
+  public void __init(int _i, ByteBuffer _bb) { __p = new Table(_i, _bb); }
   public RWmessage __assign(int _i, ByteBuffer _bb) { __init(_i, _bb); return this; }
 
   public string InfectionString { get { int o = __p.__offset(4); return o != 0 ? __p.__string(o + __p.bb_pos) : null; } }
@@ -251,17 +251,17 @@ public struct RWmessage : IFlatbufferObject
   public static Offset<RWmessage> CreateRWmessage(FlatBufferBuilder builder,
       StringOffset infectionStringOffset = default(StringOffset),
       RWRemediationStatus remediationStatus = RWRemediationStatus.RWR_UNKNOWN) {
-    builder.StartObject(2);
+    builder.StartTable(2);
     RWmessage.AddInfectionString(builder, infectionStringOffset);
     RWmessage.AddRemediationStatus(builder, remediationStatus);
     return RWmessage.EndRWmessage(builder);
   }
 
-  public static void StartRWmessage(FlatBufferBuilder builder) { builder.StartObject(2); }
+  public static void StartRWmessage(FlatBufferBuilder builder) { builder.StartTable(2); }
   public static void AddInfectionString(FlatBufferBuilder builder, StringOffset infectionStringOffset) { builder.AddOffset(0, infectionStringOffset.Value, 0); }
   public static void AddRemediationStatus(FlatBufferBuilder builder, RWRemediationStatus remediationStatus) { builder.AddSbyte(1, (sbyte)remediationStatus, 0); }
   public static Offset<RWmessage> EndRWmessage(FlatBufferBuilder builder) {
-    int o = builder.EndObject();
+    int o = builder.EndTable();
     return new Offset<RWmessage>(o);
   }
 }
@@ -276,7 +276,7 @@ public struct SAmessage : IFlatbufferObject
   public ByteBuffer ByteBuffer { get { return __p.bb; } }
   public static SAmessage GetRootAsSAmessage(ByteBuffer _bb) { return GetRootAsSAmessage(_bb, new SAmessage()); }
   public static SAmessage GetRootAsSAmessage(ByteBuffer _bb, SAmessage obj) { return (obj.__assign(_bb.GetInt(_bb.Position) + _bb.Position, _bb)); }
-  public void __init(int _i, ByteBuffer _bb) { __p.bb_pos = _i; __p.bb = _bb; }
+  public void __init(int _i, ByteBuffer _bb) { __p = new Table(_i, _bb); }
   public SAmessage __assign(int _i, ByteBuffer _bb) { __init(_i, _bb); return this; }
 
   public string FilePath { get { int o = __p.__offset(4); return o != 0 ? __p.__string(o + __p.bb_pos) : null; } }
@@ -286,17 +286,17 @@ public struct SAmessage : IFlatbufferObject
   public static Offset<SAmessage> CreateSAmessage(FlatBufferBuilder builder,
       StringOffset filePathOffset = default(StringOffset),
       SARemediationStatus RemediationStatus = SARemediationStatus.SA_DETECTED) {
-    builder.StartObject(2);
+    builder.StartTable(2);
     SAmessage.AddFilePath(builder, filePathOffset);
     SAmessage.AddRemediationStatus(builder, RemediationStatus);
     return SAmessage.EndSAmessage(builder);
   }
 
-  public static void StartSAmessage(FlatBufferBuilder builder) { builder.StartObject(2); }
+  public static void StartSAmessage(FlatBufferBuilder builder) { builder.StartTable(2); }
   public static void AddFilePath(FlatBufferBuilder builder, StringOffset filePathOffset) { builder.AddOffset(0, filePathOffset.Value, 0); }
   public static void AddRemediationStatus(FlatBufferBuilder builder, SARemediationStatus RemediationStatus) { builder.AddSbyte(1, (sbyte)RemediationStatus, 0); }
   public static Offset<SAmessage> EndSAmessage(FlatBufferBuilder builder) {
-    int o = builder.EndObject();
+    int o = builder.EndTable();
     return new Offset<SAmessage>(o);
   }
 }
