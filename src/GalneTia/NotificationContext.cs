@@ -786,7 +786,11 @@ namespace GalneTia
         private void OnApplicationExit(object sender, EventArgs e)
         {
             _logger.Info("Exiting application");
-            _trayIcon.Visible = false;
+            // A start that failed before LoadIcon has no tray icon to hide.
+            if (_trayIcon != null)
+            {
+                _trayIcon.Visible = false;
+            }
             this.Stop();
         }
 

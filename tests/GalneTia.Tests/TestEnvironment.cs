@@ -24,6 +24,8 @@ namespace GalneTia.Tests
         public static readonly string Folder = Path.Combine(Path.GetTempPath(), "galnetia-tests-" + Guid.NewGuid().ToString("N"));
         public static readonly string AgentPipe = Path.Combine(Folder, "agent.pipe");
         public static readonly string NotificationArea = Path.Combine(Folder, "icons.txt");
+        // Under Mono the tray's exe is the test host, so the tray takes its icon from the custom place.
+        static readonly string CustomIcon = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "apv2", "GalneTia.ico");
         static readonly MemoryTarget Log = new MemoryTarget { Layout = "${message}" };
 
         static TestEnvironment()
@@ -59,15 +61,7 @@ namespace GalneTia.Tests
             }
         }
 
-        public static void ClearLog()
-        {
-            Log.Logs.Clear();
-        }
-
-        public static bool Logged(string message)
-        {
-            return Log.Logs.ToArray().Contains(message);
-        }
+        public static string[] Logs => Log.Logs.ToArray();
 
         public static bool WaitFor(Func<bool> condition, int milliseconds = 4000)
         {
@@ -100,7 +94,9 @@ namespace GalneTia.Tests
         {
             Registry(new object[] { "crtray.iconcleaner_timeout", 0 }.Concat(namesAndValues).ToArray());
             new EventWaitHandle(false, EventResetMode.ManualReset, ExitSignal).Reset();
-            ClearLog();
+            Log.Logs.Clear();
+            Directory.CreateDirectory(Path.GetDirectoryName(CustomIcon));
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GalneTia.ico"), CustomIcon, true);
             return new NotificationContext();
         }
 
@@ -113,6 +109,8 @@ namespace GalneTia.Tests
             tray.Stop();
             Get<Thread>(tray, "_stopEventWaitThread").Join();
             tray.Dispose();
+            File.Delete(CustomIcon);
+            Directory.Delete(Path.GetDirectoryName(CustomIcon));
         }
     }
 }
