@@ -44,6 +44,9 @@ static class Agent
             }) { IsBackground = true }.Start();
         }
 
+        // The agent's key exists before the tray starts: the tray watches its values.
+        Registry.LocalMachine.CreateSubKey(AgentKey).Close();
+
         var exe = Path.GetFullPath(args[0]);
         var setup = new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(exe), ConfigurationFile = exe + ".config" };
         var trayDomain = AppDomain.CreateDomain("GalneTia", null, setup);
