@@ -52,6 +52,9 @@ namespace GalneTia.Tests
                     Assert.Contains("Cannot start GalneTia", Logs);
                     Assert.Null(TrayIcon(tray));
                     Assert.True(EventWaitHandle.OpenExisting(ExitSignal).WaitOne(0));
+
+                    Application.Run(tray);
+                    Assert.Contains("Exiting application", Logs);
                 });
             }
             finally
@@ -93,10 +96,29 @@ namespace GalneTia.Tests
             {
                 SetValue("epui.show_tray_icon", 0);
                 SetValue("epui.connection_status", 1);
+                SetValue("am.on_demand_path_scan_status", "Scan done;C:\\Users");
 
                 Assert.True(WaitFor(() => !TrayIcon(tray).Visible));
                 Assert.True(WaitFor(() => Logs.Contains("Notify (title, text) = (Connection status, Connected)")));
-            }, "epui.show_tray_icon", 1, "epui.show_notifications", 1);
+                Assert.True(WaitFor(() => Logs.Contains("Notify (title, text) = (Path scan done, C:\\Users)")));
+            }, "epui.show_tray_icon", 1, "epui.show_notifications", 1, "epui.av_notifications", 1);
+        }
+
+        [Fact]
+        public void IsolationNoticeStaysUntilTheValueIsCleared()
+        {
+            Run(tray =>
+            {
+                SetValue("Isolation", "isolated");
+                Assert.True(WaitFor(() => Application.OpenForms.OfType<CustomMessageBox>().Any()));
+                var notice = Application.OpenForms.OfType<CustomMessageBox>().Single();
+
+                notice.Close();
+                Assert.False(notice.IsDisposed);
+
+                SetValue("Isolation", "");
+                Assert.True(WaitFor(() => notice.IsDisposed));
+            }, "epui.isolation_no_close", 1);
         }
 
         [Fact]
