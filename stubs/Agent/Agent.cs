@@ -60,7 +60,8 @@ static class Agent
             var words = line.Trim().Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
             if ((words.Length == 3 && words[0] == "set") || (words.Length == 2 && words[0] == "delete"))
             {
-                // Mono's registry caches keys per AppDomain: the tray sees what its own domain writes.
+                // Mono keeps registry keys in memory per AppDomain: written in the tray's own domain, a
+                // value reaches the tray's watchers at once.
                 trayDomain.SetData("command", words);
                 trayDomain.DoCallBack(ApplyRegistryCommand);
             }
