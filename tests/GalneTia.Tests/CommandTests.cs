@@ -29,8 +29,7 @@ namespace GalneTia.Tests
             var tray = StartTray(namesAndValues.Concat(new object[] { "am.is_running", 1, "epui.show_notifications", 1 }).ToArray());
             try
             {
-                var menu = (NotificationMenuStrip)Get<System.Windows.Forms.NotifyIcon>(tray, "_trayIcon").ContextMenuStrip;
-                menu.Items[3 + command].PerformClick();
+                Menu(tray).Items[3 + command].PerformClick();
                 var set = Enumerable.Range(0, events.Length).Where(i => events[i].WaitOne(0)).ToArray();
                 return Tuple.Create(set, Logs.LastOrDefault(line => line.StartsWith("Notify ")));
             }
@@ -74,9 +73,8 @@ namespace GalneTia.Tests
             var tray = StartTray("am.is_running", 1, "epui.show_notifications", 1);
             try
             {
-                var menu = (NotificationMenuStrip)Get<System.Windows.Forms.NotifyIcon>(tray, "_trayIcon").ContextMenuStrip;
-                menu.Items[3].PerformClick();
-                menu.Items[5].PerformClick();
+                Menu(tray).Items[3].PerformClick();
+                Menu(tray).Items[5].PerformClick();
 
                 Assert.Contains("Notify (title, text) = (Update failed, Failed)", Logs);
                 Assert.Contains("Notify (title, text) = (Full scan failed, Failed)", Logs);

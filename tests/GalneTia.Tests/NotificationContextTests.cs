@@ -10,10 +10,6 @@ namespace GalneTia.Tests
 {
     public class NotificationContextTests
     {
-        static NotifyIcon TrayIcon(NotificationContext tray) => Get<NotifyIcon>(tray, "_trayIcon");
-
-        static NotificationMenuStrip Menu(NotificationContext tray) => (NotificationMenuStrip)TrayIcon(tray).ContextMenuStrip;
-
         static void Run(Action<NotificationContext> test, params object[] namesAndValues)
         {
             var tray = StartTray(namesAndValues);

@@ -86,6 +86,10 @@ namespace GalneTia.Tests
             return (T)(field != null ? field.GetValue(target) : type.GetProperty(member, flags).GetValue(target));
         }
 
+        public static NotifyIcon TrayIcon(NotificationContext tray) => Get<NotifyIcon>(tray, "_trayIcon");
+
+        public static NotificationMenuStrip Menu(NotificationContext tray) => (NotificationMenuStrip)TrayIcon(tray).ContextMenuStrip;
+
         /// <summary>
         /// The tray as Program.Main makes it, with the exit signal cleared first. The dead-icon
         /// cleaner is off unless the registry sets crtray.iconcleaner_timeout.
