@@ -244,7 +244,9 @@ namespace GalneTia
         // https://msdn.microsoft.com/en-us/library/system.drawing.text.privatefontcollection.addmemoryfont(v=vs.110).aspx?f=255&MSPPError=-2147217396
         void CreateCustomFonts()
         {
-            if (this.pfc == null)
+            // Mono's libgdiplus measures text in memory fonts with random huge heights, so the menu
+            // keeps its default fonts there.
+            if (this.pfc == null && Type.GetType("Mono.Runtime") == null)
             {
                 try
                 {
