@@ -485,7 +485,7 @@ namespace GalneTia
 
         private void NotificationRegistry_OnIsShowTrayIconChanged(object sender, EventArgs e)
         {
-            _trayIcon.Visible = _notificationRegistry._showTrayIcon;
+            _notificationContext.Post(state => _trayIcon.Visible = _notificationRegistry._showTrayIcon, null);
         }
 
         /// <summary>
