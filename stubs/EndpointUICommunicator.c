@@ -51,6 +51,30 @@ static void relay_line(Consumer *c, char *line)
         c->notify(title, text, (int)value);
 }
 
+static void drop_long_line(Consumer *c, char *line)
+{
+    logf_(c, "Notification line too long, %s", "dropped");
+}
+
+/* A thread that has called into Mono stays attached: a collection interrupts its poll, and Mono's
+ * shutdown waits on it. So the reading thread makes each call on a short-lived thread of its own. */
+typedef struct { void (*call)(Consumer *, char *); Consumer *c; char *line; } Call;
+
+static void *run_call(void *arg)
+{
+    Call *call = arg;
+    call->call(call->c, call->line);
+    return NULL;
+}
+
+static void call_apart(void (*call)(Consumer *, char *), Consumer *c, char *line)
+{
+    Call args = { call, c, line };
+    pthread_t thread;
+    if (pthread_create(&thread, NULL, run_call, &args) == 0)
+        pthread_join(thread, NULL);
+}
+
 static void *consume(void *arg)
 {
     Consumer *c = arg;
@@ -68,12 +92,12 @@ static void *consume(void *arg)
             *newline = '\0';
             if (newline > line && newline[-1] == '\r')
                 newline[-1] = '\0';
-            relay_line(c, line);
+            call_apart(relay_line, c, line);
             line = newline + 1;
         }
         used -= line - buffer;
         if (used == sizeof buffer - 1) {
-            logf_(c, "Notification line too long, %s", "dropped");
+            call_apart(drop_long_line, c, buffer);
             used = 0;
         }
         memmove(buffer, line, used);
