@@ -71,6 +71,13 @@ namespace GalneTia.Tests
                 Assert.Contains(box.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()), c => c.Text == "C:\\eicar.com");
                 Assert.Contains("Notify (title, text) = (Malware detected, C:\\eicar.com)", Logs);
                 box.Close();
+
+                // A collection interrupts a consumer thread that Mono has attached.
+                GC.Collect();
+                File.WriteAllText(AgentPipe, "MalwareDetected\tC:\\second.com\t1\n");
+                Assert.True(WaitFor(() => Application.OpenForms.OfType<CustomMessageBox>().Any(), 20000));
+                Assert.Contains("Notify (title, text) = (Malware detected, C:\\second.com)", Logs);
+                Application.OpenForms.OfType<CustomMessageBox>().Single().Close();
             }, "epui.show_notifications", 1, "epui.persistent_popup", 1);
         }
 
@@ -90,6 +97,13 @@ namespace GalneTia.Tests
         {
             Run(tray =>
             {
+                for (int i = 0; i < 3; i++)
+                {
+                    SetValue("epui.show_tray_icon", 0);
+                    Assert.True(WaitFor(() => !TrayIcon(tray).Visible));
+                    SetValue("epui.show_tray_icon", 1);
+                    Assert.True(WaitFor(() => TrayIcon(tray).Visible));
+                }
                 SetValue("epui.show_tray_icon", 0);
                 SetValue("epui.connection_status", 1);
                 SetValue("am.on_demand_path_scan_status", "Scan done;C:\\Users");
@@ -117,13 +131,23 @@ namespace GalneTia.Tests
             }, "epui.isolation_no_close", 1);
         }
 
+        /// <summary>
+        /// Opens the menu as a right-click does, and lets it lay out and paint.
+        /// </summary>
+        static void Open(ContextMenuStrip menu)
+        {
+            menu.Show(0, 0);
+            menu.Refresh();
+            Assert.InRange(menu.Height, 1, Screen.PrimaryScreen.Bounds.Height);
+        }
+
         [Fact]
         public void MenuFollowsTheRegistryWhenItOpens()
         {
             Run(tray =>
             {
                 var menu = Menu(tray);
-                menu.Show(0, 0);
+                Open(menu);
                 Assert.True(menu.Items[3].Available);
                 Assert.True(menu.Items[6].Available);
                 Assert.Equal("Status: Antivirus is enabled", menu.Items[9].Text);
@@ -132,7 +156,7 @@ namespace GalneTia.Tests
                 menu.Close();
 
                 SetValue("am.is_running", 0);
-                menu.Show(0, 0);
+                Open(menu);
                 Assert.False(menu.Items[3].Available);
                 Assert.False(menu.Items[14].Available);
                 menu.Close();
