@@ -7,6 +7,9 @@
  * GALNETIA_NOTIFICATION_AREA names, one icon a line: "tray|overflow <owner window> <icon id> <1 if
  * the owner window still exists, else 0>". No file: an empty notification area. NIM_DELETE removes
  * an icon and rewrites the file.
+ *
+ * As on Windows, VirtualFreeEx with MEM_RELEASE takes a size of 0 and fails on any other;
+ * RemoteBuffersHeld tells the tests how many buffers the shell's process still holds.
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -18,6 +21,7 @@ enum { SHELL_TRAY = 0x10, TRAY_NOTIFY, SYS_PAGER, TRAY_TOOLBAR, OVERFLOW = 0x20,
 #define TB_GETBUTTON 0x417
 #define TB_BUTTONCOUNT 0x418
 #define NIM_DELETE 2
+#define MEM_RELEASE 0x8000
 #define MAX_ICONS 256
 
 #pragma pack(push, 1)
@@ -30,6 +34,7 @@ typedef struct { int toolbar; intptr_t hwnd; uint32_t id; int alive, deleted; } 
 static Icon icons[MAX_ICONS];
 static int icon_count;
 static void *remote_buffer;
+static int remote_buffers;
 
 static void load_icons(void)
 {
@@ -106,16 +111,22 @@ int FreeConsole(void) { return 1; }
 
 void *VirtualAllocEx(intptr_t process, void *address, int size, uint32_t allocationType, uint32_t protect)
 {
+    remote_buffers++;
     return remote_buffer = calloc(1, size);
 }
 
 int VirtualFreeEx(intptr_t process, void *address, int size, uint32_t freeType)
 {
+    if (freeType == MEM_RELEASE && size != 0)
+        return 0;
     if (address == remote_buffer)
         remote_buffer = NULL;
     free(address);
+    remote_buffers--;
     return 1;
 }
+
+int RemoteBuffersHeld(void) { return remote_buffers; }
 
 intptr_t SendMessage(intptr_t hwnd, uint32_t msg, intptr_t wParam, intptr_t lParam)
 {

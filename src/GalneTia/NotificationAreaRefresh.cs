@@ -228,7 +228,7 @@ namespace GalneTia
                 {
                     // Frees the remote buffer and closes the process handle even if a read or send
                     // call throws partway through.
-                    VirtualFreeEx(processHandle, remoteBuffer, Marshal.SizeOf(typeof(TTBButton)), MEM_RELEASE);
+                    VirtualFreeEx(processHandle, remoteBuffer, 0, MEM_RELEASE);
                     CloseHandle(processHandle);
                 }
             }

@@ -869,6 +869,7 @@ namespace GalneTia
             if (ewh != null)
             {
                 ewh.Set();
+                ewh.Dispose();
                 Notify(_resources[notification], _resources[notificationValue]);
             }
             else
@@ -902,7 +903,7 @@ namespace GalneTia
             {
                 if (notify)
                 {
-                    Notify(_resources["Busy"], _resources["PathScanIsRunning"]);
+                    Notify(_resources["PathScanIsRunning"], _resources["Busy"]);
                 }
                 return true;
             }
@@ -975,6 +976,7 @@ namespace GalneTia
                 if (ewh != null)
                 {
                     ewh.Set();
+                    ewh.Dispose();
                     Notify(_resources["UpdateOnTheWay"], _resources["MenuUpdate"]);
                 }
                 else

@@ -620,8 +620,12 @@ namespace GalneTia
                     int width = e.Item.Width;
                     int height = e.Item.Height;
 
-                    e.Graphics.FillRectangle(new SolidBrush(e.Item.BackColor), 0, 0, width, height);
-                    e.Graphics.DrawLine(new Pen(e.Item.BackColor), 4, height / 2, width - 4, height / 2);
+                    using (var brush = new SolidBrush(e.Item.BackColor))
+                    using (var pen = new Pen(e.Item.BackColor))
+                    {
+                        e.Graphics.FillRectangle(brush, 0, 0, width, height);
+                        e.Graphics.DrawLine(pen, 4, height / 2, width - 4, height / 2);
+                    }
                 }
                 else
                 {

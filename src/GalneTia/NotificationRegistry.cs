@@ -63,7 +63,7 @@ namespace GalneTia
         public bool _connected { get; set; }
         public int _crTrayDeadIconCleanerTimeout = 300000; // by default is set to 5 minutes
 
-        private string CR_REG_KEY { get; } = @"SOFTWARE\\Lanviro\\ActiveProbe";
+        private string CR_REG_KEY { get; } = @"SOFTWARE\Lanviro\ActiveProbe";
 
         // ********   AV Registry start   ********
         private string AV_RUNNING_STATE { get; } = "am.running_state";
@@ -241,6 +241,9 @@ namespace GalneTia
 
             _connected = IsEndpointConnected();
             _logger.Debug("_connected initialized to {0}", _connected);
+
+            _pathScanStatus = GetOnDemandPathScanStatus();
+            _logger.Debug("_pathScanStatus initialized to {0}", _pathScanStatus);
 
             // The dictionary already holds all five keys, so these writes and the
             // Get*NotificationSet reads never add keys or throw for a missing key.
@@ -486,8 +489,8 @@ namespace GalneTia
         }
 
         /// <summary>
-        /// This reads the registry directly and does not update _pathScanStatus. Only the watcher
-        /// handler refreshes the cache.
+        /// This reads the registry directly and does not update _pathScanStatus. Only the constructor
+        /// and the watcher handler refresh the cache.
         /// </summary>
         public string GetOnDemandPathScanStatus()
         {

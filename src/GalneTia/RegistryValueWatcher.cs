@@ -47,9 +47,9 @@ namespace GalneTia
 
         private static string EscapeQuotes(string value)
         {
-            // Null passes through unchanged; O'Brien becomes O\'Brien inside the quoted WQL
-            // literal.
-            return value == null ? value : value.Replace("'", "\\'");
+            // Null passes through unchanged; a\b becomes a\\b and O'Brien becomes O\'Brien inside
+            // the quoted WQL literal.
+            return value == null ? value : value.Replace("\\", "\\\\").Replace("'", "\\'");
         }
 
         void RegistryWatcher_EventArrived(object sender, EventArrivedEventArgs e)

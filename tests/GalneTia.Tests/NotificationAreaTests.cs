@@ -1,15 +1,20 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using Xunit;
 
 namespace GalneTia.Tests
 {
     public class NotificationAreaTests
     {
+        [DllImport("libwinshell.so")]
+        static extern int RemoteBuffersHeld();
+
         [Fact]
         public void RefreshDeletesTheIconsOfGoneOwnersFromBothToolbars()
         {
+            int held = RemoteBuffersHeld();
             File.WriteAllLines(TestEnvironment.NotificationArea, new[]
             {
                 "tray 101 1 1", "tray 102 2 0", "tray 103 3 0", "overflow 104 4 0", "overflow 105 5 1"
@@ -18,6 +23,7 @@ namespace GalneTia.Tests
             NotificationAreaRefresh.RefreshTrayArea();
 
             Assert.Equal(new[] { "tray 101 1 1", "overflow 105 5 1" }, File.ReadAllLines(TestEnvironment.NotificationArea));
+            Assert.Equal(held, RemoteBuffersHeld());
         }
 
         [Fact]

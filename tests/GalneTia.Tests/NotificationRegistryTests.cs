@@ -45,6 +45,22 @@ namespace GalneTia.Tests
         }
 
         [Fact]
+        public void WatcherFollowsAValueUnderANestedKey()
+        {
+            TestEnvironment.Registry();
+            using (var watcher = new RegistryValueWatcher(Microsoft.Win32.Registry.LocalMachine, TestEnvironment.AgentKey, "epui.show_tray_icon"))
+            {
+                int raised = 0;
+                watcher.RegistryValueChangeEvent += (s, e) => Interlocked.Increment(ref raised);
+                watcher.Start();
+
+                TestEnvironment.SetValue("epui.show_tray_icon", 1);
+
+                Assert.True(TestEnvironment.WaitFor(() => raised > 0, 3000));
+            }
+        }
+
+        [Fact]
         public void CleanerIntervalKeepsItsDefaultWithoutTheValue()
         {
             Assert.Equal(300000, With(r => r._crTrayDeadIconCleanerTimeout));
