@@ -64,8 +64,8 @@ namespace GalneTia
         [UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
         public delegate void NotificationConsumerLogCallback(String msg);
 
-        public MinionHostNotificationCallback _mhcb;
-        public NotificationConsumerLogCallback _nclcb;
+        public MinionHostNotificationCallback _minionHostCallback;
+        public NotificationConsumerLogCallback _consumerLogCallback;
 
         private IntPtr _notificationConsumerContext { get; set; }
         private Thread _stopEventWaitThread { get; set; }
@@ -107,7 +107,7 @@ namespace GalneTia
 
         private RegistryValueWatcher _isolationWatcher;
         private CustomMessageBox _isolationMessageBox;
-        private SynchronizationContext _notificationContext;
+        private SynchronizationContext _uiContext;
         private StringResourceResolver _resources;
 
         public NotificationContext()
@@ -230,11 +230,11 @@ namespace GalneTia
             
             // The delegates are kept in fields so the garbage collector does not collect them
             // while native code still holds their function pointers.
-            _nclcb = new NotificationConsumerLogCallback(OnNotificationConsumerLog);
-            _mhcb = new MinionHostNotificationCallback(OnMinionHostNotification);
+            _consumerLogCallback = new NotificationConsumerLogCallback(OnNotificationConsumerLog);
+            _minionHostCallback = new MinionHostNotificationCallback(OnMinionHostNotification);
             try
             {
-                _notificationConsumerContext = CreateNotificationConsumer(_nclcb);
+                _notificationConsumerContext = CreateNotificationConsumer(_consumerLogCallback);
             }
             catch (Exception e)
             {
@@ -255,14 +255,14 @@ namespace GalneTia
 
             // The callback must be registered before the consumer starts so that no notification
             // arrives without a handler.
-            RegisterNotificationCallback(_notificationConsumerContext, _mhcb);
+            RegisterNotificationCallback(_notificationConsumerContext, _minionHostCallback);
             StartNotificationConsumer(_notificationConsumerContext);
 
             LoadIcon();
 
             // Captured here, so Initialize must run on the UI thread after a WinForms
             // synchronization context exists; every later Post depends on it.
-            _notificationContext = SynchronizationContext.Current;
+            _uiContext = SynchronizationContext.Current;
 
             // The isolation notice is evaluated once now and then again on every registry change,
             // so it appears even when isolation was already in effect at startup.
@@ -323,13 +323,13 @@ namespace GalneTia
                                 // Persistent pop-ups are posted to the UI thread because the form
                                 // must be created on the thread that owns the message loop; this
                                 // worker thread has none.
-                                _notificationContext?.Post(ShowMessageBox, args);
+                                _uiContext?.Post(ShowMessageBox, args);
                             }
                             else
                             {
                                 // Balloon mode: the icon is shown for the duration of the tip even
                                 // when policy hides it, so the balloon has somewhere to anchor.
-                                _notificationContext.Post(state =>
+                                _uiContext.Post(state =>
                                 {
                                     if (!_notificationRegistry._showTrayIcon)
                                     {
@@ -349,7 +349,7 @@ namespace GalneTia
                             Thread.Sleep(TIP_TIMEOUT_IN_MILLIS + 500);
                             // Once the tip has had time to expire, the icon is hidden again if
                             // policy does not want it shown, undoing the forced visibility above.
-                            _notificationContext.Post(state =>
+                            _uiContext.Post(state =>
                             {
                                 if (!_notificationRegistry._showTrayIcon)
                                 {
@@ -362,7 +362,7 @@ namespace GalneTia
                         // After the queue drains, visibility is re-synced with the policy flag on
                         // the UI thread, every 5 seconds, in case it changed while notifications
                         // were being shown.
-                        _notificationContext.Post(state =>
+                        _uiContext.Post(state =>
                         {
                             _trayIcon.Visible = _notificationRegistry._showTrayIcon;
                         }, null);
@@ -485,7 +485,7 @@ namespace GalneTia
 
         private void NotificationRegistry_OnIsShowTrayIconChanged(object sender, EventArgs e)
         {
-            _notificationContext.Post(state => _trayIcon.Visible = _notificationRegistry._showTrayIcon, null);
+            _uiContext.Post(state => _trayIcon.Visible = _notificationRegistry._showTrayIcon, null);
         }
 
         /// <summary>
@@ -495,16 +495,16 @@ namespace GalneTia
         /// </summary>
         private string ShortStringForUI(string textToTruncate, int maxLength)
         {
-            var shortShortEnd = "...";
+            var ellipsis = "...";
             if (textToTruncate.Length > maxLength)
             {
                 // maxLength is a defined separately short max length of the  string we pass to the showBaloonTip
-                int firstChunk = (maxLength - shortShortEnd.Length) / 2;
-                int lastChunk = maxLength - shortShortEnd.Length - firstChunk;
+                int firstChunk = (maxLength - ellipsis.Length) / 2;
+                int lastChunk = maxLength - ellipsis.Length - firstChunk;
                 string shorterBegin = textToTruncate.Substring(0, firstChunk);
                 // we use 'lastChunk' here since the 1st and last chunk might be of slightly different lenghts due to rounding
                 string shorterEnd = textToTruncate.Substring(textToTruncate.Length - lastChunk);                
-                return string.Format("{0}{1}{2}", shorterBegin, shortShortEnd, shorterEnd);
+                return string.Format("{0}{1}{2}", shorterBegin, ellipsis, shorterEnd);
             }
 
             return textToTruncate;
@@ -626,12 +626,12 @@ namespace GalneTia
             if (_notificationRegistry.IsMachineIsolated())
             {
                 _logger.Info("Handling Isolation Event on an Isolated machine");
-                _notificationContext.Post(ShowIsolationMessageBox, null);
+                _uiContext.Post(ShowIsolationMessageBox, null);
             }
             else
             {
                 _logger.Info("Handling Isolation Event (non-isolated machine)");
-                _notificationContext.Post(CloseIsolationMessageBox, null);
+                _uiContext.Post(CloseIsolationMessageBox, null);
             }
         }
 
