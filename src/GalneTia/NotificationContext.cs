@@ -246,7 +246,7 @@ namespace GalneTia
                 return false;
             }
 
-            if (_notificationConsumerContext == new IntPtr(0))
+            if (_notificationConsumerContext == IntPtr.Zero)
             {
                 _logger.Error("_notificationConsumerContext is null. Exit app !");
                 stopEvent.Set(); // To stop spinning up the tray
@@ -469,10 +469,10 @@ namespace GalneTia
 
             // The native consumer is released only on explicit disposal, and the handle is zeroed
             // so a second Dispose does not release it twice.
-            if (disposing && (_notificationConsumerContext != new IntPtr(0)))
+            if (disposing && (_notificationConsumerContext != IntPtr.Zero))
             {
                 ReleaseNotificationConsumer(_notificationConsumerContext);
-                _notificationConsumerContext = new IntPtr(0);
+                _notificationConsumerContext = IntPtr.Zero;
             }
             base.Dispose(disposing);
         }
@@ -682,7 +682,7 @@ namespace GalneTia
         {
             if(msg!=null)
             {
-                _logger.Info("Unmanaged code Log: "+ msg.TrimEnd(new char[] { }));
+                _logger.Info("Unmanaged code Log: "+ msg.TrimEnd());
             }
         }
 
@@ -914,8 +914,7 @@ namespace GalneTia
         }
         private void QuickScanEvent()
         {
-            var notify = true;
-            if(isScanning(notify))
+            if(isScanning(notify: true))
             {
                 _logger.Info("Ignoring Quick Scan event, as other scan already running");
                 return;
@@ -926,8 +925,7 @@ namespace GalneTia
         }
         private void FullScanEvent()
         {
-            var notify = true;
-            if(isScanning(notify))
+            if(isScanning(notify: true))
             {
                 _logger.Info("Ignoring Full Scan event, as other scan already running");
                 return;
