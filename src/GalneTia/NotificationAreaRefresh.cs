@@ -202,10 +202,10 @@ namespace GalneTia
                         // skipped.
                         if (buttonData.dwData != 0)
                         {
-                            TrayInfo trayBuddy;
-                            ReadProcessMemory(processHandle, (IntPtr)buttonData.dwData, out trayBuddy, Marshal.SizeOf(typeof(TrayInfo)), out bytesRead);
+                            TrayInfo trayInfo;
+                            ReadProcessMemory(processHandle, (IntPtr)buttonData.dwData, out trayInfo, Marshal.SizeOf(typeof(TrayInfo)), out bytesRead);
                             char[] className = new char[256];
-                            int classNameLength = GetClassName(trayBuddy.hWnd, className, className.Length);
+                            int classNameLength = GetClassName(trayInfo.hWnd, className, className.Length);
                             // GetClassName returns 0 for a window that no longer exists, which
                             // marks the icon's owner as gone.
                             if (classNameLength < 1)
@@ -213,9 +213,9 @@ namespace GalneTia
                                 NotifyIconData notifyData = new NotifyIconData
                                 {
                                     cbSize = Marshal.SizeOf(typeof(NotifyIconData)),
-                                    hWnd = trayBuddy.hWnd,
-                                    uID = trayBuddy.uID,
-                                    uCallbackMessage = trayBuddy.uCallBackMessage
+                                    hWnd = trayInfo.hWnd,
+                                    uID = trayInfo.uID,
+                                    uCallbackMessage = trayInfo.uCallBackMessage
                                 };
                                 // Only hWnd and uID identify the icon for deletion; the other
                                 // fields stay zeroed.

@@ -537,20 +537,20 @@ namespace GalneTia
             {
             }
 
-            public LanviroMenuItemRenderProperties(bool discardColorChangeOnSelect, Color backColor, Color foreColor, int rightOffest, int leftOffest)
+            public LanviroMenuItemRenderProperties(bool discardColorChangeOnSelect, Color backColor, Color foreColor, int rightOffset, int leftOffset)
             {
                 this.DiscardColorChangeOnSelect = discardColorChangeOnSelect;
                 this.BackColor = backColor;
                 this.ForeColor = foreColor;
 
-                this.RightOffest = rightOffest;
-                this.LeftOffset = leftOffest;
+                this.RightOffset = rightOffset;
+                this.LeftOffset = leftOffset;
             }
 
             public bool DiscardColorChangeOnSelect { get; private set; }
             public Color BackColor { get; private set; }
             public Color ForeColor { get; private set; }
-            public int RightOffest { get; private set; }
+            public int RightOffset { get; private set; }
             public int LeftOffset { get; private set; }
 
             public void Set(ToolStripItem item)
@@ -568,7 +568,7 @@ namespace GalneTia
 
             public Rectangle GetMenuItemRectangle(Size currentSize)
             {
-                currentSize.Width = currentSize.Width - this.RightOffest;
+                currentSize.Width = currentSize.Width - this.RightOffset;
                 Rectangle rect = new Rectangle(new Point(this.LeftOffset, 0), currentSize);
                 return rect;
             }
