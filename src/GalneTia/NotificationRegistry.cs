@@ -344,7 +344,7 @@ namespace GalneTia
         private RegistryValueWatcher InitRegWatcher(string regEntryName, EventHandler<RegistryValueChangeEventArgs> eventHandler)
         {
             var watcher = CreateRegistryValueWatcher(regEntryName);
-            watcher.RegistryValueChangeEvent += eventHandler.Invoke;
+            watcher.RegistryValueChangeEvent += eventHandler;
             watcher.Start();
             return watcher;
         }
@@ -376,7 +376,6 @@ namespace GalneTia
                 // disposed object.
                 watcherObject.Stop();
                 watcherObject.Dispose();
-                watcherObject = null;
             }
         }
         
@@ -556,8 +555,7 @@ namespace GalneTia
         {
             get
             {
-                var title = string.Empty;
-                title = GetRegKey(CR_AM_DISPLAY_TRAY_TITLE);
+                var title = GetRegKey(CR_AM_DISPLAY_TRAY_TITLE);
                 if (string.IsNullOrEmpty(title))
                 {
                     _logger.Debug("No customized Tray Title was found, setting to default title '{0}'", DEFAULT_TRAY_TITLE);
