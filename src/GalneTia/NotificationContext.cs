@@ -773,14 +773,14 @@ namespace GalneTia
             (_trayIcon.ContextMenuStrip as NotificationMenuStrip).InfoVersion = _notificationRegistry.GetFileVersion();
         }
 
-        private string GetConnectStatusString(bool embeddedResouresOnly)
+        private string GetConnectStatusString(bool embeddedResourcesOnly)
         {
             if (_notificationRegistry._connected)
             {
-                return _resources.Get("MenuConnectedToServer", embeddedResouresOnly);
+                return _resources.Get("MenuConnectedToServer", embeddedResourcesOnly);
             }
 
-            return _resources.Get("MenuDisconnectedToServer", embeddedResouresOnly);
+            return _resources.Get("MenuDisconnectedToServer", embeddedResourcesOnly);
         }
 
         private void OnApplicationExit(object sender, EventArgs e)
